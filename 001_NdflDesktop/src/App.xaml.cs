@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace Ndfl.Desktop;
+
+public partial class App : Application { }
