@@ -13,4 +13,7 @@ namespace Ndfl
 
 	/// Результат конвертации: папка с готовыми файлами и контрольный отчёт по сборке.
 	public sealed record ConversionResult(string Folder, ConversionReport Report);
+
+	/// Результат форматирования XML: папка и имя готового файла, число справок, время в секундах.
+	public sealed record FormatResult(string Folder, string File, long Certificates, double Seconds);
 }

@@ -69,6 +69,25 @@ public static class Converter
     public static Task<ConversionResult> ConvertAsync(string source, string output, IProgress<ConversionProgress>? progress = null, CancellationToken cancel = default, bool csv = false)
         => Task.Run(() => Run(source, output, progress, cancel, csv: csv), cancel);
 
+    // Moves a finished temporary file into the output folder under the preferred name, never overwriting: "name (2).ext" and so on.
+    internal static string Publish(string path, string output, string preferred, CancellationToken cancel)
+    {
+        string stem = Path.GetFileNameWithoutExtension(preferred);
+        string ext = Path.GetExtension(preferred);
+        for (int serial = 1; ; serial++)
+        {
+            cancel.ThrowIfCancellationRequested();
+            string name = serial == 1 ? preferred : $"{stem} ({serial}){ext}";
+            string destination = Path.Combine(output, name);
+            try
+            {
+                File.Move(path, destination, false);
+                return name;
+            }
+            catch (IOException) when (File.Exists(destination) || Directory.Exists(destination)) { }
+        }
+    }
+
     public static ConversionResult Run(string source, string output, IProgress<ConversionProgress>? progress = null, CancellationToken cancel = default, int maxRows = MaxRows, int batchSize = BatchSize, bool csv = false)
     {
         if (maxRows is < 1 or > MaxRows || batchSize is < 1 or > BatchSize) throw new ArgumentOutOfRangeException();
@@ -111,36 +130,13 @@ public static class Converter
         void Write(MemoryStream data)
         {
             if (!csv) book!.Append(data, cancel);
-            else
-            {
-                byte[] buffer = data.GetBuffer();
-                int total = checked((int)data.Length);
-                for (int offset = 0; offset < total;)
-                {
-                    cancel.ThrowIfCancellationRequested();
-                    int count = Math.Min(1 << 20, total - offset);
-                    csvStream!.Write(buffer, offset, count);
-                    offset += count;
-                }
-            }
+            else Book.Copy(data, csvStream!, cancel);
         }
         string Reserve(string path, string preferred)
         {
-            string stem = Path.GetFileNameWithoutExtension(preferred);
-            string ext = Path.GetExtension(preferred);
-            for (int serial = 1; ; serial++)
-            {
-                cancel.ThrowIfCancellationRequested();
-                string name = serial == 1 ? preferred : $"{stem} ({serial}){ext}";
-                string destination = Path.Combine(output, name);
-                try
-                {
-                    File.Move(path, destination, false);
-                    published.Add(destination);
-                    return name;
-                }
-                catch (IOException) when (File.Exists(destination) || Directory.Exists(destination)) { }
-            }
+            string name = Publish(path, output, preferred, cancel);
+            published.Add(Path.Combine(output, name));
+            return name;
         }
         void WriteFirst()
         {
@@ -197,15 +193,12 @@ public static class Converter
             partCerts = 0;
             partMonthly = partDeclared = 0;
             partMismatch = 0;
-            Progress("", true);
+            Progress("Чтение XML", true);
         }
         try
         {
             using FileStream input = new(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, FileOptions.SequentialScan);
-            using XmlReader reader = XmlReader.Create(input, new()
-            {
-                DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, IgnoreComments = true, IgnoreWhitespace = true
-            });
+            using XmlReader reader = Schema.Reader(input);
             reader.MoveToContent();
             if (reader.NodeType != XmlNodeType.Element || reader.LocalName != "Файл") throw new InvalidDataException("Ожидался корневой элемент Файл");
             void CollectAttributes()
@@ -283,8 +276,8 @@ public static class Converter
                     XElement? p = Schema.Child(cert, "ПолучДох"), fio = Schema.Child(p, "ФИО"), doc = Schema.Child(p, "УдЛичнФЛ");
                     string[] prefix =
                     [
-                        Schema.A(cert, ""), Schema.A(cert, ""), Schema.A(p, ""), Schema.A(fio, ""), Schema.A(fio, ""), Schema.A(fio, ""),
-                        Schema.A(p, ""), Schema.A(p, ""), Schema.A(p, ""), Schema.A(doc, ""), Schema.A(doc, "")
+                        Schema.A(cert, "НомСпр"), Schema.A(cert, "НомКорр"), Schema.A(p, "ИННФЛ"), Schema.A(fio, "Фамилия"), Schema.A(fio, "Имя"), Schema.A(fio, "Отчество"),
+                        Schema.A(p, "ДатаРожд"), Schema.A(p, "Статус"), Schema.A(p, "Гражд"), Schema.A(doc, "КодУдЛичн"), Schema.A(doc, "СерНомДок")
                     ];
                     IEnumerable<XElement?> details = cert.Elements().Where(e => e.Name.LocalName == "СведДох").Cast<XElement?>().DefaultIfEmpty(null);
                     bool open = true;
@@ -301,7 +294,7 @@ public static class Converter
                             open = true;
                         }
                     }
-                    Progress("");
+                    Progress("Чтение XML");
                     continue;
                 }
                 reader.Skip();
@@ -319,7 +312,7 @@ public static class Converter
             }
             cancel.ThrowIfCancellationRequested();
             ConversionReport result = new(Path.GetFileName(source), certs, rows, monthly, declared, mismatches, sw.Elapsed.TotalSeconds, parts);
-            Progress("", true);
+            Progress("Готово", true);
             return new(output, result);
         }
         catch

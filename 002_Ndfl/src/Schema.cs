@@ -1,10 +1,15 @@
 using System.Globalization;
+using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Ndfl;
 
 static class Schema
 {
+    // 6-NDFL files are windows-1251, which .NET reads only through the code pages provider.
+    static Schema() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
     internal static readonly string[] Headers =
     [
         "№ справки", "Корректировка", "ИНН физлица", "Фамилия", "Имя", "Отчество", "Дата рождения", "Статус", "Гражданство", "Код документа", "Серия и номер",
@@ -38,6 +43,10 @@ static class Schema
         .. Periods("СумНалВозвр", "Возвращено")
     ];
 
+    internal static XmlReader Reader(Stream input) => XmlReader.Create(input, new()
+    {
+        DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, IgnoreComments = true, IgnoreWhitespace = true
+    });
     internal static string A(XElement? e, string key) => (string?)e?.Attribute(key) ?? "";
     internal static XElement? Child(XElement? e, string name) => e?.Elements().FirstOrDefault(x => x.Name.LocalName == name);
     internal static decimal Money(string s) => s.Length == 0 ? 0 : decimal.Parse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
