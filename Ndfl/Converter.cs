@@ -211,7 +211,7 @@ public static class Converter
                 }
             }
             CollectAttributes();
-            bool section = false, filled = false, documentOpen = false, sourceOpen = false;
+            bool section = false, filled = false, documentOpen = false, sectionOpen = false;
             int documents = 0;
             reader.Read();
             while (!reader.EOF)
@@ -220,7 +220,7 @@ public static class Converter
                 bytes = input.Position;
                 if (reader.NodeType == XmlNodeType.EndElement)
                 {
-                    if (reader.Depth == 2 && reader.LocalName == "НДФЛ6.2") sourceOpen = false;
+                    if (reader.Depth == 2 && reader.LocalName == "НДФЛ6.2") sectionOpen = false;
                     if (reader.Depth == 1 && reader.LocalName == "Документ") documentOpen = false;
                 }
                 if (reader.NodeType != XmlNodeType.Element)
@@ -242,7 +242,7 @@ public static class Converter
                 {
                     if (section) throw new InvalidDataException("Несколько разделов НДФЛ6.2");
                     section = true;
-                    sourceOpen = !reader.IsEmptyElement;
+                    sectionOpen = !reader.IsEmptyElement;
                     reader.Read();
                     continue;
                 }
@@ -258,7 +258,7 @@ public static class Converter
                     }
                     continue;
                 }
-                if (depth == 3 && sourceOpen && name is "ОбязНА" or "РасчСумНал")
+                if (depth == 3 && sectionOpen && name is "ОбязНА" or "РасчСумНал")
                 {
                     if (filled) throw new InvalidDataException("Общий раздел после справок");
                     XElement m = (XElement)XNode.ReadFrom(reader);
@@ -267,8 +267,8 @@ public static class Converter
                     if (target.Count > 16382) throw new InvalidDataException("Превышен лимит столбцов общего раздела");
                     continue;
                 }
-                if (depth == 3 && sourceOpen && name != "СправДох") throw new InvalidDataException("Неизвестный блок НДФЛ6.2: " + name);
-                if (depth == 3 && sourceOpen && name == "СправДох")
+                if (depth == 3 && sectionOpen && name != "СправДох") throw new InvalidDataException("Неизвестный блок НДФЛ6.2: " + name);
+                if (depth == 3 && sectionOpen && name == "СправДох")
                 {
                     filled = true;
                     XElement cert = (XElement)XNode.ReadFrom(reader);
@@ -281,11 +281,11 @@ public static class Converter
                     ];
                     IEnumerable<XElement?> details = cert.Elements().Where(e => e.Name.LocalName == "СведДох").Cast<XElement?>().DefaultIfEmpty(null);
                     bool open = true;
-                    foreach (XElement? row in details)
+                    foreach (XElement? income in details)
                     {
                         cancel.ThrowIfCancellationRequested();
                         if (open) { partCerts++; open = false; }
-                        batch.Add(new(prefix, row!, csv ? 0 : checked((int)partRows + 4)));
+                        batch.Add(new(prefix, income, csv ? 0 : checked((int)partRows + 4)));
                         partRows++;
                         if (batch.Count >= batchSize) Submit();
                         if (!csv && partRows == maxRows)

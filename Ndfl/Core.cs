@@ -99,13 +99,13 @@ internal static class RowRenderer
             var sb = new StringBuilder(2400);
             var monthlyValues = new decimal[12];
             var totalValues = new decimal[10];
-            var components = new SortedSet<string>(StringComparer.Ordinal);
+            var codes = new SortedSet<string>(StringComparer.Ordinal);
             foreach (var item in items)
             {
                 ct.ThrowIfCancellationRequested();
                 Array.Clear(monthlyValues);
                 Array.Clear(totalValues);
-                components.Clear();
+                codes.Clear();
                 var income = item.Income;
                 int row = item.Row;
                 if (income != null)
@@ -121,8 +121,8 @@ internal static class RowRenderer
                                 e.Attribute("СумДоход") == null)
                                 throw new InvalidDataException("Справка " + item.Common[0] + ": неверный месяц или сумма дохода");
                             monthlyValues[month - 1] += Schema.Money(Schema.A(e, "СумДоход"));
-                            string component = Schema.A(e, "КодДоход");
-                            if (component.Length > 0) components.Add(component);
+                            string code = Schema.A(e, "КодДоход");
+                            if (code.Length > 0) codes.Add(code);
                         }
                     }
                 }
@@ -134,12 +134,12 @@ internal static class RowRenderer
                 if (difference != 0) mismatches++;
                 decimal? number = Schema.CertificateNumber(item.Common[0]);
                 string rate = Schema.A(income, "Ставка"), kbk = Schema.A(income, "КБК");
-                string componentList = string.Join(", ", components);
-                decimal extraTax = Math.Round(totalValues[1] * Schema.Money(rate) / 100, 0, MidpointRounding.AwayFromZero);
+                string codeList = string.Join(", ", codes);
+                decimal calculatedTax = Math.Round(totalValues[1] * Schema.Money(rate) / 100, 0, MidpointRounding.AwayFromZero);
                 if (csv)
                 {
                     CsvRows.Render(writer, sb, item.Common, number, rate, kbk, monthlyValues,
-                        rowMonthly, difference, totalValues, extraTax, componentList);
+                        rowMonthly, difference, totalValues, calculatedTax, codeList);
                     continue;
                 }
                 SheetXml.Start(sb, row);
@@ -150,10 +150,10 @@ internal static class RowRenderer
                 SheetXml.Text(sb, row, 12, kbk);
                 for (int m = 0; m < 12; m++) SheetXml.Number(sb, row, 13 + m, monthlyValues[m]);
                 for (int t = 0; t < 10; t++) SheetXml.Number(sb, row, 25 + t, totalValues[t]);
-                SheetXml.Text(sb, row, 35, componentList);
+                SheetXml.Text(sb, row, 35, codeList);
                 SheetXml.Number(sb, row, 36, rowMonthly, 3, $"SUM(N{row}:Y{row})");
                 SheetXml.Number(sb, row, 37, difference, 3, $"ROUND(AK{row}-Z{row},2)");
-                SheetXml.Number(sb, row, 38, extraTax, 3, $"IF(L{row}=\"\",0,ROUND(AA{row}*L{row}/100,0))");
+                SheetXml.Number(sb, row, 38, calculatedTax, 3, $"IF(L{row}=\"\",0,ROUND(AA{row}*L{row}/100,0))");
                 SheetXml.Number(sb, row, 39, totalValues[2] - totalValues[3], 3, $"AB{row}-AC{row}");
                 SheetXml.End(writer, sb);
             }
