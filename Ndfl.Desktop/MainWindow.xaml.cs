@@ -38,8 +38,7 @@ public partial class MainWindow
 
         // Freezes the measured content height as an explicit Height and then turns SizeToContent
         // off, so later text changes such as a long wrapped DetailText do not resize the window.
-        var target = ActualHeight;
-        Height = target;
+        Height = ActualHeight;
         SizeToContent = SizeToContent.Manual;
     }
 

@@ -98,7 +98,7 @@ internal static class RowRenderer
             using var writer = new StreamWriter(mem, new UTF8Encoding(false, true), 64 * 1024, leaveOpen: true);
             var sb = new StringBuilder(2400);
             var monthlyValues = new decimal[12];
-            var totalValues = new decimal[10];
+            var totalValues = new decimal[Schema.TotalKeys.Length];
             var codes = new SortedSet<string>(StringComparer.Ordinal);
             foreach (var item in items)
             {
@@ -114,7 +114,7 @@ internal static class RowRenderer
                     {
                         string n = e.Name.LocalName;
                         if (n == "СумИтНалПер") for (int i = 0; i < 8; i++) totalValues[i] += Schema.Money(Schema.A(e, Schema.TotalKeys[i]));
-                        else if (n == "СумДохНеУд") for (int i = 8; i < 10; i++) totalValues[i] += Schema.Money(Schema.A(e, Schema.TotalKeys[i]));
+                        else if (n == "СумДохНеУд") for (int i = 8; i < Schema.TotalKeys.Length; i++) totalValues[i] += Schema.Money(Schema.A(e, Schema.TotalKeys[i]));
                         else if (n == "СвСумДох")
                         {
                             if (!int.TryParse(Schema.A(e, "Месяц"), out int month) || month is < 1 or > 12 ||
@@ -149,7 +149,7 @@ internal static class RowRenderer
                 SheetXml.Text(sb, row, 11, rate);
                 SheetXml.Text(sb, row, 12, kbk);
                 for (int m = 0; m < 12; m++) SheetXml.Number(sb, row, 13 + m, monthlyValues[m]);
-                for (int t = 0; t < 10; t++) SheetXml.Number(sb, row, 25 + t, totalValues[t]);
+                for (int t = 0; t < Schema.TotalKeys.Length; t++) SheetXml.Number(sb, row, 25 + t, totalValues[t]);
                 SheetXml.Text(sb, row, 35, codeList);
                 SheetXml.Number(sb, row, 36, rowMonthly, 3, $"SUM(N{row}:Y{row})");
                 SheetXml.Number(sb, row, 37, difference, 3, $"ROUND(AK{row}-Z{row},2)");
